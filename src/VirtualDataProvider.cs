@@ -1,4 +1,5 @@
 using MelviRix.Data.Core;
+using MelviRix.Data.Helper;
 using MelviRix.Log;
 using System;
 using System.Collections.Generic;

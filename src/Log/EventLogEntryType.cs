@@ -1,0 +1,10 @@
+namespace MelviRix.Log
+{
+    /// <summary>
+    /// Kind of a log entry.
+    /// </summary>
+    public enum EventLogEntryType
+    {
+        Error
+    }
+}
