@@ -1,0 +1,29 @@
+using MelviRix.Data.Core;
+using System.Collections.Generic;
+using Xunit;
+using static MelviRix.Data.Provider.Tests.TestData;
+
+namespace MelviRix.Data.Provider.Tests
+{
+    public class FastModeTests
+    {
+        [Fact]
+        public void RequestedRawValuesReadAsScaleAndOffset()
+        {
+            var provider = new VirtualDataProvider(Tags(2), 0, OriginTime, 1, 3, 4, true, true, new List<double> { 0.5, 2 }, new List<double> { 1, -1 });
+            provider.ReqDataEvent += (object sender, ref long startNo, ref long endNo, out byte[] data) =>
+            {
+                data = Raw(10, 20, 30, 1, 2, -3);
+                return true;
+            };
+
+            Assert.True(provider.LoadAllData(null));
+            provider.GetData(0, 2, out double data, out DataStatus status, out byte alarm);
+            Assert.Equal((16.0, DataStatus.Normal), (data, status));
+            provider.GetData(1, 2, out data, out status, out alarm);
+            Assert.Equal(-7.0, data);
+            provider.GetMax(1, out long maxNo, out double max);
+            Assert.Equal((1L, 3.0), (maxNo, max));
+        }
+    }
+}
