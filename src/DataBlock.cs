@@ -238,8 +238,8 @@ namespace MelviRix.Data.Provider
         }
 
         /// <summary>
-        /// Appends channel-major data at NextNo and cuts off whatever does not fit. It always
-        /// returns 0, unlike AppendData, which returns the provider's next number.
+        /// Appends channel-major data at NextNo and cuts off whatever does not fit. Like AppendData,
+        /// it returns how many scans it appended.
         /// </summary>
         public long AppendDataFast(long dataNo, byte[] dataBuffer)
         {
@@ -271,6 +271,7 @@ namespace MelviRix.Data.Provider
 					Array.Copy(dataBuffer, channelIndex * channelDataLen, scanData, 0, channelDataLen);
                     ((MemDataProvider)provider).AppendData(channelIndex, dataNo, scanData);
                 }
+                nextNo = dataBuffer.Length / scanSize;
 
                 _status = provider.DataNum == blockSize ? BlockStatus.Full : BlockStatus.Used;
             }

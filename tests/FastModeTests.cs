@@ -25,5 +25,16 @@ namespace MelviRix.Data.Provider.Tests
             provider.GetMax(1, out long maxNo, out double max);
             Assert.Equal((1L, 3.0), (maxNo, max));
         }
+
+        [Fact]
+        public void AppendedScansCountTowardDataNum()
+        {
+            var provider = new VirtualDataProvider(Tags(2), 0, OriginTime, 1, 0, 4, true, true, new List<double> { 0.5, 2 }, new List<double> { 1, -1 });
+
+            Assert.Equal(3, provider.AppendData(0, Raw(10, 20, 30, 1, 2, 3)));
+            Assert.Equal(3, provider.DataNum);
+            provider.GetData(1, out double data, out DataStatus status, out byte alarm);
+            Assert.Equal(5.0, data);
+        }
     }
 }
