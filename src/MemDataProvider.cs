@@ -114,23 +114,25 @@ namespace MelviRix.Data.Provider
         {
             int count = 0;
             int scanSize = GetScanSize();
-            while (dataNo == NextNo && scans.Count < capacity && dataBuffer.Length - pos >= scanSize)
+            if (dataNo == NextNo)
             {
-                var scan = new byte[scanSize];
-                Array.Copy(dataBuffer, pos, scan, 0, scanSize);
-                pos += scanSize;
-                scans.Add(scan);
-                dataNo++;
-                count++;
-
-                for (int channelIndex = 0; channelIndex < tags.Count; channelIndex++)
+                while (scans.Count < capacity && dataBuffer.Length - pos >= scanSize)
                 {
-                    double data;
-                    ushort status;
-                    ReadPoint(scan, channelIndex, out data, out status);
-                    if ((status & 0xFF) != 0)
+                    var scan = new byte[scanSize];
+                    Array.Copy(dataBuffer, pos, scan, 0, scanSize);
+                    pos += scanSize;
+                    scans.Add(scan);
+                    count++;
+
+                    for (int channelIndex = 0; channelIndex < tags.Count; channelIndex++)
                     {
-                        channels[channelIndex].SetAlarmHold(true);
+                        double data;
+                        ushort status;
+                        ReadPoint(scan, channelIndex, out data, out status);
+                        if ((status & 0xFF) != 0)
+                        {
+                            channels[channelIndex].SetAlarmHold(true);
+                        }
                     }
                 }
             }
