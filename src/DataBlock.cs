@@ -30,13 +30,9 @@ namespace MelviRix.Data.Provider
             this.provider = provider;
         }
 
-        /// <summary>
-        /// The status ends as Full, not Lack, because the second assignment replaces the first.
-        /// </summary>
         public void SetBlockLackData()
         {
             _status = BlockStatus.Lack;
-            _status = BlockStatus.Full;
         }
 
         public long GetOriginNo()
