@@ -185,8 +185,9 @@ namespace MelviRix.Data.Provider
         }
 
         /// <summary>
-        /// Same trimming as FillInData, but it stores data channel by channel. Scan size is taken
-        /// as two bytes per channel, and the provider must be a MemDataProvider or the cast throws.
+        /// Same trimming as FillInData, done on each channel's run, and it stores data channel by
+        /// channel. Scan size is taken as two bytes per channel, and the provider must be a
+        /// MemDataProvider or the cast throws.
         /// </summary>
         public void FillInDataFast(long dataNo, byte[] data)
         {
@@ -204,9 +205,13 @@ namespace MelviRix.Data.Provider
                         int fillSpareNum = blockSize - provider.DataNum;
                         if (validNo > 0 || count > fillSpareNum)
                         {
-                            int fillLength = Math.Min(count - validNo, fillSpareNum) * scanSize;
-                            var splitData = new byte[fillLength];
-							Array.Copy(data, validNo * scanSize, splitData, 0, fillLength);
+                            int fillNum = Math.Min(count - validNo, fillSpareNum);
+                            var splitData = new byte[fillNum * scanSize];
+                            // The buffer is channel-major, so each channel's run is trimmed alone.
+                            for (int channelIndex = 0; channelIndex < provider.TagNum; channelIndex++)
+                            {
+                                Array.Copy(data, channelIndex * (data.Length / provider.TagNum) + validNo * 2, splitData, channelIndex * fillNum * 2, fillNum * 2);
+                            }
                             data = splitData;
                             dataNo += validNo;
                         }
@@ -254,7 +259,11 @@ namespace MelviRix.Data.Provider
                 if (dataBuffer.Length > remainBufferSize)
                 {
                     var splitBuffer = new byte[remainBufferSize];
-					Array.Copy(dataBuffer, splitBuffer, remainBufferSize);
+                    // Each channel's run keeps its first fillSpareNum values.
+                    for (int channelIndex = 0; channelIndex < provider.TagNum; channelIndex++)
+                    {
+                        Array.Copy(dataBuffer, channelIndex * (dataBuffer.Length / provider.TagNum), splitBuffer, channelIndex * fillSpareNum * 2, fillSpareNum * 2);
+                    }
                     dataBuffer = splitBuffer;
                 }
                

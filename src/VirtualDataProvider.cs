@@ -1277,7 +1277,7 @@ namespace MelviRix.Data.Provider
                 // from originNo, in the same way as in EnlargeBlocks.
                 IDataProvider providerInner = new MemDataProvider(tags, tempOriginNo, this.originTime.AddSeconds(this.Interval * (tempOriginNo - this.originNo)), this.Interval, blockSize, dataStatusExist, fastMode);
                 this.blocks.Add(tempOriginNo, new DataBlock(blockSize, BlockStatus.Empty, providerInner));
-                if (fastMode)
+                if (fastMode && chScales != null && chOffsets != null)
                 {
                     for (int i = 0; i < chNum; ++i)
                     {
@@ -1312,9 +1312,9 @@ namespace MelviRix.Data.Provider
                      IDataProvider providerInner = new MemDataProvider(tags, tempStartNo, this.originTime.AddSeconds(this.Interval * (tempStartNo - this.originNo)), this.Interval, blockSize, dataStatusExist, fastMode);
                      this.blocks.Add(tempStartNo, new DataBlock(blockSize, BlockStatus.Empty, providerInner));
                     // In fast mode, the scale and offset come from chScales and chOffsets, one
-                    // entry per tag. These lists are set only by the full constructor, so fast
-                    // mode relies on them being present with at least TagNum entries.
-                    if (fastMode)
+                    // entry per tag. These lists are set only by the full constructor; without
+                    // them the channels keep scale 1 and offset 0.
+                    if (fastMode && chScales != null && chOffsets != null)
                     {
                         for (int i = 0; i < chNum; ++i)
                         {
