@@ -563,7 +563,16 @@ namespace MelviRix.Data.Provider
 
             for (int i = 0; i < needFullFillBlocks.Count; i++)
             {
-                succeed = this.CheckAndFillBlock(needFullFillBlocks[i]);
+                // A throwing request handler fails this task instead of ending the worker.
+                try
+                {
+                    succeed = this.CheckAndFillBlock(needFullFillBlocks[i]);
+                }
+                catch (Exception ex)
+                {
+                    LogWriter.Instance.WriteToLog(EventLogEntryType.Error, ex.ToString());
+                    succeed = false;
+                }
                 if (!succeed)
                     break;
 
@@ -591,22 +600,36 @@ namespace MelviRix.Data.Provider
 
         /// <summary>
         /// The finished handler receives the flags (started, cancelled, succeeded). A cancelled
-        /// task always reports not succeeded.
+        /// task always reports not succeeded. A throwing handler is logged, so the worker goes on.
         /// </summary>
         private void CancelOneEnsureDataLoadedTask(EnsureDataLoadedTaskParam param, bool started)
         {
-            if (param.FinishedHandler != null)
-                param.FinishedHandler(started, true, false);
+            try
+            {
+                if (param.FinishedHandler != null)
+                    param.FinishedHandler(started, true, false);
+            }
+            catch (Exception ex)
+            {
+                LogWriter.Instance.WriteToLog(EventLogEntryType.Error, ex.ToString());
+            }
         }
 
         /// <summary>
         /// A task that runs to the end reports started and not cancelled, together with the fill
-        /// result.
+        /// result. A throwing handler is logged, so the worker goes on.
         /// </summary>
         private void FinishOneEnsureDataLoadedTask(EnsureDataLoadedTaskParam param, bool succeed)
         {
-            if (param.FinishedHandler != null)
-                param.FinishedHandler(true, false, succeed);
+            try
+            {
+                if (param.FinishedHandler != null)
+                    param.FinishedHandler(true, false, succeed);
+            }
+            catch (Exception ex)
+            {
+                LogWriter.Instance.WriteToLog(EventLogEntryType.Error, ex.ToString());
+            }
         }
 
         /// <summary>

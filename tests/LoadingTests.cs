@@ -1,5 +1,6 @@
 using MelviRix.Data.Core;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using Xunit;
@@ -92,6 +93,43 @@ namespace MelviRix.Data.Provider.Tests
             Assert.False(provider.HasUnloadedData(100, 109));
 
             var cancel = new Thread(() => provider.CancelEnsureDataLoaded());
+            cancel.Start();
+            Assert.True(cancel.Join(TimeSpan.FromSeconds(10)));
+            provider.FinalizeEnsureDataLoadedTasks();
+        }
+
+        [Fact]
+        public void ThrowingHandlersLeaveTheWorkerRunning()
+        {
+            int requests = 0;
+            var provider = new VirtualDataProvider(Tags(2), 100, OriginTime, 1, 10, 4);
+            provider.ReqDataEvent += (object sender, ref long startNo, ref long endNo, out byte[] data) =>
+            {
+                if (requests++ == 0)
+                {
+                    throw new InvalidOperationException("request failed");
+                }
+                data = Scans(new float[(endNo - startNo + 1) * 2]);
+                return true;
+            };
+            var finished = new BlockingCollection<string>();
+            EnsureDataExecFinishedHandler report = (s, c, ok) => finished.Add(s + "," + c + "," + ok);
+
+            provider.EnsureDataLoadedAsync(100, 103, null, null, report);
+            Assert.True(finished.TryTake(out string result, 10000));
+            Assert.Equal("True,False,False", result);
+            provider.EnsureDataLoadedAsync(100, 103, null, null, (s, c, ok) =>
+            {
+                report(s, c, ok);
+                throw new InvalidOperationException("callback failed");
+            });
+            Assert.True(finished.TryTake(out result, 10000));
+            Assert.Equal("True,False,True", result);
+            provider.EnsureDataLoadedAsync(104, 109, null, null, report);
+            Assert.True(finished.TryTake(out result, 10000));
+            Assert.Equal("True,False,True", result);
+
+            var cancel = new Thread(() => provider.CancelEnsureDataLoaded()) { IsBackground = true };
             cancel.Start();
             Assert.True(cancel.Join(TimeSpan.FromSeconds(10)));
             provider.FinalizeEnsureDataLoadedTasks();
