@@ -366,8 +366,8 @@ namespace MelviRix.Data.Provider
         }
 
         /// <summary>
-        /// Cancels each worker's token and waits for it to exit, then forgets all contexts. A later
-        /// request creates fresh ones.
+        /// Cancels each worker's token and waits for it to exit, then disposes and forgets all
+        /// contexts. A later request creates fresh ones.
         /// </summary>
         public void FinalizeEnsureDataLoadedTasks()
         {
@@ -385,8 +385,11 @@ namespace MelviRix.Data.Provider
                         keyValuePair.Value.ensureDataLoadedTask.Wait();
 
                         keyValuePair.Value.ensureDataLoadedTask = null;
+                        keyValuePair.Value.cancellationTokenSource.Dispose();
                         keyValuePair.Value.cancellationTokenSource = null;
                     }
+                    keyValuePair.Value.cancelReqEvent.Dispose();
+                    keyValuePair.Value.cancelledEvent.Dispose();
                 }
 
                 _ensureDataLoadedThreads.Clear();
