@@ -1043,7 +1043,7 @@ namespace MelviRix.Data.Provider
                 // The copy's first record is placed at startNo's time. It is sized with 1000 spare
                 // records, and its records are renumbered from 0.
                 DateTime providerOriginTime = OriginTime.AddSeconds((startNo - OriginNo) * Interval);
-                provider = new MemDataProvider(tags, 0, providerOriginTime, interval, dataNum + 1000, true, false);
+                provider = new MemDataProvider(tags, 0, providerOriginTime, interval, dataNum + 1000, dataStatusExist, false);
 
                 for (long i = startNo; i <= endNo; i++)
                 {

@@ -140,6 +140,11 @@ namespace MelviRix.Data.Provider.Tests
             target.GetData(0, 1, out data, out status, out alarm);
             Assert.Equal(3.0, data);
 
+            var withoutStatus = new VirtualDataProvider(Tags(1), 0, OriginTime, 1, 0, 4, false);
+            withoutStatus.AppendData(0, BitConverter.GetBytes(7f));
+            withoutStatus.GetData(0, 0, out copy);
+            Assert.Equal(1, copy.DataNum);
+
             var shorter = new VirtualDataProvider(Tags(1), 0, OriginTime, 1, 0, 4);
             shorter.AppendData(0, Scans(new float[] { 1 }));
             Assert.Throws<DataAppendException>(() => new VirtualDataProvider(Tags(2), 4).AppendData(shorter));
