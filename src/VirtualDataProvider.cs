@@ -689,13 +689,13 @@ namespace MelviRix.Data.Provider
         {
             get
             {
-                double interval2;
+                double result;
                 lock (_lockObj)
                 {
-                    interval2 = interval;
+                    result = interval;
                 }
 
-                return interval2;
+                return result;
             }
         }
 
@@ -717,12 +717,12 @@ namespace MelviRix.Data.Provider
         {
             get
             {
-                int num2;
+                int result;
                 lock (_lockObj)
                 {
-                    num2 = dataNum;
+                    result = dataNum;
                 }
-                return num2;
+                return result;
             }
         }
 
@@ -730,13 +730,13 @@ namespace MelviRix.Data.Provider
         {
             get
             {
-                DateTime time2;
+                DateTime result;
                 lock (_lockObj)
                 {
-                    time2 = this.originTime;
+                    result = this.originTime;
                 }
 
-                return time2;
+                return result;
             }
         }
 
@@ -744,13 +744,13 @@ namespace MelviRix.Data.Provider
         {
             get
             {
-                long no2;
+                long result;
                 lock (_lockObj)
                 {
-                    no2 = originNo;
+                    result = originNo;
                 }
 
-                return no2;
+                return result;
             }
         }
 
