@@ -244,7 +244,7 @@ namespace MelviRix.Data.Provider
         /// </summary>
         public long AppendDataFast(long dataNo, byte[] dataBuffer)
         {
-            long nextNo = 0;
+            long appendedNum = 0;
             bool lockTaken = false;
             try
             {
@@ -276,7 +276,7 @@ namespace MelviRix.Data.Provider
 					Array.Copy(dataBuffer, channelIndex * channelDataLen, scanData, 0, channelDataLen);
                     ((MemDataProvider)provider).AppendData(channelIndex, dataNo, scanData);
                 }
-                nextNo = dataBuffer.Length / scanSize;
+                appendedNum = dataBuffer.Length / scanSize;
 
                 _status = provider.DataNum == blockSize ? BlockStatus.Full : BlockStatus.Used;
             }
@@ -287,7 +287,7 @@ namespace MelviRix.Data.Provider
                     spinLock.Exit();
                 }
             }
-            return nextNo;
+            return appendedNum;
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace MelviRix.Data.Provider
         /// </summary>
         public long AppendData(long dataNo, byte[] dataBuffer)
         {
-            long nextNo = 0;
+            long appendedNum = 0;
             bool lockTaken = false;
             try
             {
@@ -314,7 +314,7 @@ namespace MelviRix.Data.Provider
 					Array.Copy(dataBuffer, splitBuffer, remainBufferSize);
                     dataBuffer = splitBuffer;
                 }
-                nextNo = provider.AppendData(dataNo, dataBuffer);
+                appendedNum = provider.AppendData(dataNo, dataBuffer);
                 _status = provider.DataNum == blockSize ? BlockStatus.Full : BlockStatus.Used;
             }
             finally
@@ -324,7 +324,7 @@ namespace MelviRix.Data.Provider
                     spinLock.Exit();
                 }
             }
-            return nextNo;
+            return appendedNum;
         }
 
         /// <summary>
@@ -333,13 +333,13 @@ namespace MelviRix.Data.Provider
         /// </summary>
         public long AppendData(long dataNo, byte[] dataBuffer, ref int pos)
         {
-            long nextNo = 0;
+            long appendedNum = 0;
             bool lockTaken = false;
             try
             {
                 spinLock.Enter(ref lockTaken);
                 CheckDataNoCanBeAppendWithoutLock(dataNo);
-                nextNo = provider.AppendData(dataNo, dataBuffer, ref pos);
+                appendedNum = provider.AppendData(dataNo, dataBuffer, ref pos);
                 _status = provider.DataNum == blockSize ? BlockStatus.Full : BlockStatus.Used;
             }
             finally
@@ -349,7 +349,7 @@ namespace MelviRix.Data.Provider
                     spinLock.Exit();
                 }
             }
-            return nextNo;
+            return appendedNum;
         }
 
         /// <summary>
