@@ -281,16 +281,16 @@ namespace MelviRix.Data.Provider
         public bool LoadAllData(Action<double> progressHandler)
         {
             long originNo = 0;
-            long nextNo = 0;
+            long endNo = 0;
             lock (_lockObj)
             {
                 originNo = this.originNo;
                 // The value is the last existing record number, not NextNo, so the load range is
                 // inclusive.
-                nextNo = this.NextNo - 1;
+                endNo = this.NextNo - 1;
             }
 
-            return this.LoadData(originNo, nextNo, progressHandler);
+            return this.LoadData(originNo, endNo, progressHandler);
         }
 
         public bool LoadData(long startNo, long endNo, Action<double> progressHandler)
@@ -1380,13 +1380,13 @@ namespace MelviRix.Data.Provider
         private bool CheckAndFillBlock(DataBlock block)
         {
             // A block-only fill is limited to the newest record that exists.
-            long blockNo;
+            long validNoMax;
             lock (_lockObj)
             {
-                blockNo = this.NextNo - 1;
+                validNoMax = this.NextNo - 1;
             }
 
-            return CheckAndFillBlock(block, blockNo);
+            return CheckAndFillBlock(block, validNoMax);
         }
 
         /// <summary>
