@@ -1001,14 +1001,8 @@ namespace MelviRix.Data.Provider
                     // logged and thrown, which leaves any records already copied in place.
                     if (ret != 1)
                     {
-                        string result;
-
-                        result = string.Format("Can't append scan data from src provider, src origin no: {0}, next no: {1}, appending no: {2}", new object[]
-                        {
-                            provider.OriginNo,
-                            provider.NextNo,
-                            i
-                        });
+                        string result = string.Format("Can't append scan data from src provider, src origin no: {0}, next no: {1}, appending no: {2}",
+                            provider.OriginNo, provider.NextNo, i);
 
                         LogWriter.Instance.WriteToLog(EventLogEntryType.Error, result);
                         throw new DataAppendException(result);
@@ -1065,14 +1059,13 @@ namespace MelviRix.Data.Provider
                 data = 0;
                 // This status is returned for a record with no allocated block, together with the
                 // value 0.
-                status = 768;
+                status = 0x0300;
             }
         }
 
         public void GetData(int channelIndex, out double data, out DataStatus status, out byte alarm)
         {
-            long dataNo;
-            dataNo = this.NextNo - 1;
+            long dataNo = this.NextNo - 1;
 
             GetData(channelIndex, dataNo, out data, out status, out alarm);
         }
@@ -1525,11 +1518,7 @@ namespace MelviRix.Data.Provider
         /// </summary>
         private long GetCapacityWithoutLock()
         {
-            long capacity = 0;
-
-            capacity = blocks.Count * blockSize;
-
-            return capacity;
+            return blocks.Count * blockSize;
         }
 
         private void LimitDataNoWithoutLock(ref long dataNo)
